@@ -56,11 +56,13 @@ namespace RoR2.Orbs
     {
         // The orbs on their way, which the host makes arrive with ArriveDue.
         public static readonly List<ItemTransferOrb> inFlight = new List<ItemTransferOrb>();
-        public Inventory inventoryToGrantTo;
-        public ItemIndex itemIndex;
         public float tempStack;
         private DispatchArgs args;
         private float arrivalTime;
+
+        public Inventory inventoryToGrantTo => args.inventoryToGrantTo;
+
+        public ItemIndex itemIndex => args.itemIndex;
 
         public struct DispatchArgs
         {
@@ -77,8 +79,6 @@ namespace RoR2.Orbs
         {
             var orb = new ItemTransferOrb
             {
-                inventoryToGrantTo = args.inventoryToGrantTo,
-                itemIndex = args.itemIndex,
                 tempStack = args.temporaryCount,
                 args = args,
                 arrivalTime = Time.fixedTime + args.travelDuration,
