@@ -97,8 +97,7 @@ namespace NerfGreed
             // asks for 2, but if the owner holds 5, the target already has 2 and 1 is in flight,
             // only 2 are needed, so 2 are sent.
             var requestedTotal = Mathf.Min(args.permanentCount + args.rentalCount + Mathf.CeilToInt(args.temporaryCount), remainingNeeded);
-            var transferable = requestedTotal;
-            if (transferable <= 0)
+            if (requestedTotal <= 0)
             {
                 return null;
             }
@@ -107,7 +106,7 @@ namespace NerfGreed
             // items are handed over.
             args.permanentCount = 0;
             args.rentalCount = 0;
-            args.temporaryCount = transferable;
+            args.temporaryCount = requestedTotal;
             // The arrival callback captures the owner inventory so the cap can be checked again on
             // arrival, when the counts may have changed.
             args.onArrivalBehavior = orb => OnShareArrived(orb, ownerInventory);
